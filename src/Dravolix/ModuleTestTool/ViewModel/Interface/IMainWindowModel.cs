@@ -1,0 +1,7 @@
+namespace Dravolix.ModuleTestTool.ViewModel.Interface
+{
+    public interface IMainWindowModel
+    {
+        string Title { get; }
+    }
+}

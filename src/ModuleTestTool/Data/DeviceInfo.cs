@@ -1,0 +1,24 @@
+using SensorApiNet.Enums;
+
+namespace ModuleTestTool.Data
+{
+    /// <summary>
+    /// A detected device as shown in the device list; only IncludeInTest can change after
+    /// construction.
+    /// </summary>
+    public class DeviceInfo
+    {
+        public string Serial { get; }
+        public string Description { get; }
+        public bool IncludeInTest { get; set; }
+        public FpcDeviceType DeviceType { get; }
+
+        public DeviceInfo(string serial, string description, bool includeInTest, FpcDeviceType deviceType)
+        {
+            Serial = serial;
+            Description = description;
+            IncludeInTest = includeInTest;
+            DeviceType = deviceType;
+        }
+    }
+}
