@@ -11,9 +11,9 @@ namespace ModuleTestTool.Data
         public string Serial { get; }
         public string Description { get; }
         public bool IncludeInTest { get; set; }
-        public FpcDeviceType DeviceType { get; }
+        public DravolixDeviceType DeviceType { get; }
 
-        public DeviceInfo(string serial, string description, bool includeInTest, FpcDeviceType deviceType)
+        public DeviceInfo(string serial, string description, bool includeInTest, DravolixDeviceType deviceType)
         {
             Serial = serial;
             Description = description;

@@ -8,6 +8,8 @@ using Dravolix.ModuleTestTool.Threading;
 using Dravolix.ModuleTestTool.Threading.Interface;
 using Dravolix.ModuleTestTool.ViewModel;
 using Dravolix.ModuleTestTool.ViewModel.Interface;
+using DravolixCCore.Imaging.Interface;
+using Imaging;
 using Logger;
 using Logger.Log4Net;
 using SensorApiNet;
@@ -43,7 +45,7 @@ namespace Dravolix.ModuleTestTool.Ioc
             builder.RegisterType<MainWindowModel>().As<IMainWindowModel>().SingleInstance();
 
             builder.RegisterType<TestStationConfigurationHandler>().As<ITestStationConfigurationHandler>().SingleInstance();
-            builder.RegisterType<SupportedDravolixProducts>().As<ISupportedDravolixProducts>().SingleInstance();
+            builder.RegisterType<SupportedFpcProducts>().As<ISupportedFpcProducts>().SingleInstance();
 
             // Not a single instance, so every resolve builds a new view model with a new
             // AllConnectedDeviceList. That list gets its own four native API objects, one for each
@@ -51,7 +53,7 @@ namespace Dravolix.ModuleTestTool.Ioc
             builder.Register(context =>
                 new ConfigureTestStationViewModel(context.Resolve<ILog>(),
                                                    context.Resolve<ITestStationConfigurationHandler>(),
-                                                   context.Resolve<ISupportedDravolixProducts>(),
+                                                   context.Resolve<ISupportedFpcProducts>(),
                                                    new AllConnectedDeviceList(context.Resolve<ILog>(),
                                                        new SensorApiNativeDesktop(),
                                                        new SensorApiNativeSensorController(),
@@ -89,7 +91,7 @@ namespace Dravolix.ModuleTestTool.Ioc
             // The factory resolves the device factory and the other services on every call. Each
             // ConnectedDeviceViewModel gets a fresh IImageControlViewModel, because that type is
             // not a single instance.
-            builder.Register<System.Func<DravolixDeviceManaged, global::ModuleTestTool.Data.StationConfiguration, IConnectedDeviceViewModel>>(container =>
+            builder.Register<System.Func<FpcDeviceManaged, global::ModuleTestTool.Data.StationConfiguration, IConnectedDeviceViewModel>>(container =>
                 {
                     // The lambda runs after registration completes, so it captures
                     // IComponentContext from the container instead of using the temporary resolve
@@ -97,7 +99,7 @@ namespace Dravolix.ModuleTestTool.Ioc
                     var context = container.Resolve<IComponentContext>();
                     return (device, stationConfiguration) =>
                     {
-                        var connectedDeviceFactory = context.Resolve<System.Func<DravolixDeviceManaged, global::ModuleTestTool.Data.StationConfiguration, Sequencer.Data.Interface.IConnectedDevice>>();
+                        var connectedDeviceFactory = context.Resolve<System.Func<FpcDeviceManaged, global::ModuleTestTool.Data.StationConfiguration, Sequencer.Data.Interface.IConnectedDevice>>();
                         return new ConnectedDeviceViewModel(connectedDeviceFactory(device, stationConfiguration),
                                                             context.Resolve<ITestStationConfigurationHandler>(),
                                                             context.Resolve<IDispatcher>(),
@@ -112,7 +114,7 @@ namespace Dravolix.ModuleTestTool.Ioc
             // Each call builds a new SensorApi and parses both XML files again. The sequence file
             // is loaded after the control file, so its items replace any SequenceType.Test entry
             // the control file produced.
-            builder.Register<System.Func<DravolixDeviceManaged, global::ModuleTestTool.Data.StationConfiguration, Sequencer.Data.Interface.IConnectedDevice>>(container =>
+            builder.Register<System.Func<FpcDeviceManaged, global::ModuleTestTool.Data.StationConfiguration, Sequencer.Data.Interface.IConnectedDevice>>(container =>
                 {
                     var context = container.Resolve<IComponentContext>();
                     return (device, stationConfiguration) =>

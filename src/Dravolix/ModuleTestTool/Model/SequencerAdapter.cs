@@ -1,6 +1,6 @@
 using System;
 using Sequencer.Models.Interface;
-using FpcCCore;
+using DravolixCCore;
 using SensorApiNet.Structs;
 using TestsModule.Data;
 using TestsModule.Enums;
@@ -115,7 +115,7 @@ namespace Dravolix.ModuleTestTool.Model
         /// The image pointer is passed through unchanged, so a subscriber must not keep it past the
         /// call unless the sequencer's owner guarantees it stays valid.
         /// </summary>
-        private unsafe void OnImageCaptured(string serialnumber, FpcImage* fpcimage, TestImageType testimagetype)
+        private unsafe void OnImageCaptured(string serialnumber, DravolixImage* fpcimage, TestImageType testimagetype)
         {
             ImageCaptured?.Invoke(serialnumber, fpcimage, testimagetype);
         }

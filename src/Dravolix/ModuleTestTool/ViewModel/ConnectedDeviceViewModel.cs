@@ -339,7 +339,7 @@ namespace Dravolix.ModuleTestTool.ViewModel
 				Set(ref _isTestRunning, value);
 				MessengerInstance.Send(new Messages.ApplicationMessage
 				{
-					MessageType = value ? MessageType.TestRunning : MessageType.TestIdle
+					MessageType = value ? MessageType.TestIsRunning : MessageType.TestIsFinished
 				});
 			}
 		}
@@ -490,7 +490,7 @@ namespace Dravolix.ModuleTestTool.ViewModel
 				token
 			);
 		}
-		private void ConnectEventHandlers(ISequencer sequencer)
+		private unsafe void ConnectEventHandlers(ISequencer sequencer)
 		{
 			sequencer.TextMessage += this.HandleTextMessage;
 			sequencer.CapacitancePaintedImageUpdatedPixels += SequencerOnCapacitancePaintedImageUpdatedPixels;
@@ -503,7 +503,7 @@ namespace Dravolix.ModuleTestTool.ViewModel
 			sequencer.UserAction += OnUserAction;
 		}
 
-		private void DisconnectEventHandlers(ISequencer sequencer)
+		private unsafe void DisconnectEventHandlers(ISequencer sequencer)
 		{
 			sequencer.TextMessage -= this.HandleTextMessage;
 			sequencer.CapacitancePaintedImageUpdatedPixels -= SequencerOnCapacitancePaintedImageUpdatedPixels;
