@@ -60,7 +60,7 @@ namespace SensorApiNet.Model
 
             lock (OpenPorts)
             {
-                if (_sensor != sensor && !OpenPorts.Add(serialNumber))
+                if (_sensor?.Serial != serialNumber && !OpenPorts.Add(serialNumber))
                     throw new SensorApiException($"The port of {serialNumber} is already open", true);
             }
 
