@@ -60,8 +60,15 @@ namespace SensorApiNet.Model
 
             lock (OpenPorts)
             {
-                if (_sensor?.Serial != serialNumber && !OpenPorts.Add(serialNumber))
-                    throw new SensorApiException($"The port of {serialNumber} is already open", true);
+                if (_sensor?.Serial != serialNumber)
+                {
+                    if (!OpenPorts.Add(serialNumber))
+                        throw new SensorApiException($"The port of {serialNumber} is already open", true);
+
+                    // Opening another sensor releases the one this API had open.
+                    if (_sensor != null)
+                        OpenPorts.Remove(_sensor.Serial);
+                }
             }
 
             _sensor = sensor;

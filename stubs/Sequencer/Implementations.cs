@@ -155,10 +155,7 @@ namespace Sequencer.Models.Implementations
 
         public void Add(string line)
         {
-            lock (_lines)
-            {
-                _lines.Add(line);
-            }
+            _lines.Add(line);
         }
 
         /// <summary>
@@ -184,13 +181,7 @@ namespace Sequencer.Models.Implementations
                 $"Result: {(passed ? "PASS" : "FAIL")}",
                 string.Empty,
             };
-            string[] lines;
-            lock (_lines)
-            {
-                lines = header.Concat(_lines).ToArray();
-            }
-
-            File.WriteAllLines(Path.Combine(_folder, $"{_connectedDevice.SerialNumber}_{now:yyyyMMdd_HHmmss}_{(passed ? "PASS" : "FAIL")}.txt"), lines);
+            File.WriteAllLines(Path.Combine(_folder, $"{_connectedDevice.SerialNumber}_{now:yyyyMMdd_HHmmss}_{(passed ? "PASS" : "FAIL")}.txt"), header.Concat(_lines));
         }
     }
 }
