@@ -36,7 +36,8 @@ namespace Sequencer.Models
         public event UserActionEventHandler UserAction;
 
         /// <summary>
-        /// Throws OperationCanceledException when the device is cancelled between two items.
+        /// Throws OperationCanceledException when the device is cancelled: the check comes before each
+        /// item and once more after the last, so a cancelled run is neither counted nor reported.
         /// </summary>
         public bool Start()
         {
@@ -60,6 +61,7 @@ namespace Sequencer.Models
                 }
             }
 
+            _connectedDevice.ThrowIfCancelled();
             _testReport.Save(allPassed);
             return allPassed;
         }

@@ -87,6 +87,21 @@ namespace ModuleTestTool.Tests
         }
 
         [Fact]
+        public void CancelDuringTheLastQuestionStopsTheRunUnreported()
+        {
+            var adapter = CreateSequencer();
+            adapter.TestUserFeedbackEvent += (serial, feedback) =>
+            {
+                _device.Cancel();
+                return UserDecision.Accept;
+            };
+
+            Assert.Throws<System.OperationCanceledException>(() => adapter.Start());
+
+            Assert.Empty(Directory.GetFiles(Directory.GetDirectories(_folder.Path)[0], "*", SearchOption.AllDirectories));
+        }
+
+        [Fact]
         public void DisposedAdapterForwardsNothing()
         {
             var adapter = CreateSequencer();

@@ -421,6 +421,7 @@ namespace Dravolix.ModuleTestTool.ViewModel
                 {
                     if (stationConfiguration == null)
                     {
+                        IsUiEnabled = true;
                         return;
                     }
 
@@ -435,8 +436,6 @@ namespace Dravolix.ModuleTestTool.ViewModel
                         _dispatcher.CheckRunAsync(() => ConnectedDevices.Add(connectedDevice));
                     }
 
-                    // With a null configuration the early return skips this line, so the UI stays
-                    // disabled.
                     IsUiEnabled = true;
                 }
                 catch (FileNotFoundException e)
