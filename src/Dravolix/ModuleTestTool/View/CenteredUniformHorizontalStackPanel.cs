@@ -355,9 +355,9 @@ namespace Dravolix.ModuleTestTool.View
             if (minChild < minView && maxChild < maxView)
                 return minChild;
 
-            // Child is partially visible - scroll it into view.
+            // Child is partially visible - scroll it into view, its end at the view's end.
             if (minChild > minView && maxChild > maxView)
-                return maxChild;
+                return maxChild - (maxView - minView);
 
             // To aid visibility, if the element is too large to fit, prefer its start.
             if (maxChild - minChild > maxView - minView)

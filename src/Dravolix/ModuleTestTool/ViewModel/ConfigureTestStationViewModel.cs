@@ -244,8 +244,12 @@ namespace Dravolix.ModuleTestTool.ViewModel
                     return;
                 }
                 // AllDevices holds the checkboxes the user edited. They are saved as the last used
-                // devices for the next start.
-                CreateStationConfigurationInternal(AllDevices);
+                // devices for the next start. The dialog closes only once that is done.
+                if (CreateStationConfigurationInternal(AllDevices) == null)
+                {
+                    _messageBoxService.Show("The station configuration lacks its identification, control sequence or log file section");
+                    return;
+                }
                 DialogResult = true;
             }
         }
@@ -254,8 +258,9 @@ namespace Dravolix.ModuleTestTool.ViewModel
         {
             var allDevices = new ObservableCollection<DeviceInfo>();
             // The refresh is started and not awaited, so AllDevices is returned empty and fills in
-            // once the dispatcher runs the update.
-            RefreshDevicesAsync(allDevices);
+            // once the dispatcher runs the update. A failed refresh is logged.
+            RefreshDevicesAsync(allDevices).ContinueWith(task => _log.Error("Failed to refresh the device list", task.Exception, nameof(AllDevicesLazyFactory)),
+                TaskContinuationOptions.OnlyOnFaulted);
 
             return allDevices;
         }
@@ -264,9 +269,9 @@ namespace Dravolix.ModuleTestTool.ViewModel
         {
             // Transform station configuration settings to ITestStationConfiguration for persistent writing
             ITestStationConfiguration configuration = _testStationConfigurationHandler.Read();
-            // If any of these sections is missing, nothing is saved, no message is sent and null
-            // is returned. OnApply ignores that result and still closes the dialog with true.
-            if (configuration.Identification == null || configuration.ControlSequences == null || configuration.LogFileConfiguration == null)
+            // Without a product, or if any of these sections is missing, nothing is saved, no
+            // message is sent and null is returned.
+            if (ProductConfigurationUnderTest == null || configuration.Identification == null || configuration.ControlSequences == null || configuration.LogFileConfiguration == null)
             {
                 return null;
             }
@@ -354,27 +359,37 @@ namespace Dravolix.ModuleTestTool.ViewModel
 
             TestLevelSetting = configuration.TestLevel;
 
-            ControlSequences = configuration.ControlSequences.Items;
+            ControlSequences = configuration.ControlSequences?.Items;
             ShowStationConfigurationOnStartup = configuration.ShowStationConfigurationOnStartup;
 
-            string selectedControlSequence = configuration.ControlSequences.SelectedSequence;
+            string selectedControlSequence = configuration.ControlSequences?.SelectedSequence;
             // The saved control sequence is matched by name, ignoring case. If it is not found,
             // the selection is null and Apply will ask for one.
-            SelectedControlSequence = (configuration.ControlSequences.Items.FirstOrDefault(item => string.Equals(item.Name, selectedControlSequence, StringComparison.InvariantCultureIgnoreCase)));
+            SelectedControlSequence = (configuration.ControlSequences?.Items.FirstOrDefault(item => string.Equals(item.Name, selectedControlSequence, StringComparison.InvariantCultureIgnoreCase)));
 
             //  LastUsedSequence and LastUsedProduct is handled when updating products to not refresh twice
         }
 
         /// <summary>
         /// This is async void because it is a command handler. IsRefreshingDevices disables the
-        /// command while a refresh runs so that refreshes do not overlap. If an exception is
-        /// thrown, the flag stays true.
+        /// command while a refresh runs so that refreshes do not overlap. A failed refresh is
+        /// logged and the command is enabled again.
         /// </summary>
         private async void OnRefreshDevices()
         {
             IsRefreshingDevices = true;
-            await RefreshDevicesAsync(AllDevices);
-            IsRefreshingDevices = false;
+            try
+            {
+                await RefreshDevicesAsync(AllDevices);
+            }
+            catch (Exception exception)
+            {
+                _log.Error("Failed to refresh the device list", exception, nameof(OnRefreshDevices));
+            }
+            finally
+            {
+                IsRefreshingDevices = false;
+            }
         }
 
         private Task RefreshDevicesAsync(ICollection<DeviceInfo> allDevices)
@@ -386,9 +401,8 @@ namespace Dravolix.ModuleTestTool.ViewModel
         {
             IEnumerable<FpcDeviceManaged> connectedDevices = GetConnectedDevices();
             IEnumerable<string> allIncludedInTestSerials = GetAllIncludedInTestSerials(allDevices);
-            // Unlike CreateStationConfigurationAsync, this code assumes LastUsedDevices and its
-            // Items are not null.
-            IEnumerable<string> allLastUsedSerials = GetAllLastUsedSerials(_testStationConfigurationHandler.Read().LastUsedDevices.Items);
+            // Like CreateStationConfigurationAsync, a missing LastUsedDevices section counts as none.
+            IEnumerable<string> allLastUsedSerials = GetAllLastUsedSerials(_testStationConfigurationHandler.Read().LastUsedDevices?.Items ?? new List<LastUsedDevice>());
             // A device stays ticked if it was saved as last used or is ticked in the current list.
             // Unticking a device that is saved as last used does not survive a refresh until Apply
             // writes the new selection.
@@ -456,8 +470,7 @@ namespace Dravolix.ModuleTestTool.ViewModel
                 {
                     IFpcProductConfiguration productConfig = FindProductConfiguration(supportedProduct, _supportedFpcProducts);
                     // Dictionary.Add throws ArgumentException if two file-name products resolve to
-                    // the same configuration. Only InvalidOperationException is caught below, so
-                    // that case escapes the constructor.
+                    // the same configuration; the later one is then skipped below.
                     _sequenceDictionary.Add(productConfig, new List<string>(productSequences));
 
                     SupportedProductConfigurations.Add(productConfig);
@@ -473,6 +486,10 @@ namespace Dravolix.ModuleTestTool.ViewModel
                 catch (InvalidOperationException)
                 {
                     _log.Debug(string.Format("Could not find a supported product named {0}", supportedProduct), "InitializeProducts");
+                }
+                catch (ArgumentException)
+                {
+                    _log.Debug(string.Format("The product named {0} is listed already", supportedProduct), "InitializeProducts");
                 }
             }
         }
@@ -523,9 +540,9 @@ namespace Dravolix.ModuleTestTool.ViewModel
 
         private static IEnumerable<string> GetSequencesForProduct(string supportedProduct, FileInfo[] xmlFiles)
         {
-            // This is an ordinal prefix match, so a product name that is a prefix of another (for
-            // example "AB" and "ABC") also claims the other product's files.
-            IEnumerable<string> productSequences = xmlFiles.Where(info => info.Name.StartsWith(supportedProduct))
+            // The product name must be followed by an underscore, so "AB" does not claim the files
+            // of "ABC", and a name with no underscore is no sequence.
+            IEnumerable<string> productSequences = xmlFiles.Where(info => info.Name.StartsWith(supportedProduct + "_"))
                                                             .Select(CleanUpSequenceString);
             return productSequences;
         }
@@ -534,7 +551,7 @@ namespace Dravolix.ModuleTestTool.ViewModel
         {
             // Takes the part of the file name from the first underscore on, turns the remaining
             // underscores into spaces and drops ".xml". For example "ABC_Full_Run.xml" gives "Full
-            // Run". A name with no underscore makes IndexOf return -1, and Substring then throws.
+            // Run". GetSequencesForProduct passes only names with an underscore.
             return info.Name.Substring(info.Name.IndexOf('_')).Replace('_', ' ').Replace(".xml", "").Trim();
         }
 

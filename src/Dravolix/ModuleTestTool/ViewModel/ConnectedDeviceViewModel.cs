@@ -443,19 +443,20 @@ namespace Dravolix.ModuleTestTool.ViewModel
 
 			return Task.Run(async () =>
 				{
-					var stationConfiguration = await ReadStationConfiguration().ConfigureAwait(true);
-					var sequencer = _sequencerFactory.CreateSequencer(this.ConnectedDevice, stationConfiguration);
-
-					ConnectEventHandlers(sequencer);
-
-					// The ID setting and input filter are read again for every run, so
-					// configuration changes apply from the next run on without a restart.
-					IsUniqueModelIdEnabled = stationConfiguration.Identification.UniqueModuleIdSetting ==
-											UniqueModuleIdSetting.EnterOrScanInSensorTestApp;
-					SetUserInputFilter(stationConfiguration.Identification.UserInputFilter);
-
+					ISequencer sequencer = null;
 					try
 					{
+						var stationConfiguration = await ReadStationConfiguration().ConfigureAwait(true);
+						sequencer = _sequencerFactory.CreateSequencer(this.ConnectedDevice, stationConfiguration);
+
+						ConnectEventHandlers(sequencer);
+
+						// The ID setting and input filter are read again for every run, so
+						// configuration changes apply from the next run on without a restart.
+						IsUniqueModelIdEnabled = stationConfiguration.Identification.UniqueModuleIdSetting ==
+												UniqueModuleIdSetting.EnterOrScanInSensorTestApp;
+						SetUserInputFilter(stationConfiguration.Identification.UserInputFilter);
+
 						var moduleIsOk = sequencer.Start();
 
 						if (moduleIsOk)
@@ -480,7 +481,7 @@ namespace Dravolix.ModuleTestTool.ViewModel
 					}
 					finally
 					{
-						DisconnectEventHandlers(sequencer);
+						if (sequencer != null) DisconnectEventHandlers(sequencer);
 						UpdateRunTestEnabled(true);
 						UniqueModuleId = "";
 						IsTestRunning = false;
@@ -799,7 +800,10 @@ namespace Dravolix.ModuleTestTool.ViewModel
 			{
 				var redgreenBitmap = _redGreenImageCreator.ConvertUnmanagedArrayToRedGreen(fpcimage->buffer, (int)fpcimage->format.width, (int)fpcimage->format.height);
 
-				_dispatcher.CheckRunAsync(() => ImageControlViewModel.SetImage(ToBitmapImage(redgreenBitmap)));
+				_dispatcher.CheckRunAsync(() =>
+				{
+					using (redgreenBitmap) ImageControlViewModel.SetImage(ToBitmapImage(redgreenBitmap));
+				});
 			}
 			else
 			{

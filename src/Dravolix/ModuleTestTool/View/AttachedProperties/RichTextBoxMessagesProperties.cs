@@ -30,8 +30,8 @@ namespace Dravolix.ModuleTestTool.View.AttachedProperties
     {
         /// <summary>
         /// Maps each bound message collection to its box, because CollectionChanged gives only the
-        /// collection as sender. One collection can therefore feed only one box; adding it to a
-        /// second box throws on Add.
+        /// collection as sender. One collection can therefore feed only one box; binding it to a
+        /// second box moves it there.
         /// </summary>
         private static readonly Dictionary<ObservableCollection<TextMessage>, RichTextBox> LookupTable = new();
         /// <summary>
@@ -77,9 +77,9 @@ namespace Dravolix.ModuleTestTool.View.AttachedProperties
             var value = GetMessages(richTextBox);
             var oldValue = propertyChangedEventArgs.OldValue as ObservableCollection<TextMessage>;
 
-            // Unhooks the old collection only when the property is cleared to null; replacing it
-            // with another collection leaves the old one still subscribed.
-            if (value == null && oldValue != null && LookupTable.ContainsKey(oldValue))
+            // Unhooks the old collection when the property is cleared or replaced, unless it has
+            // since moved to another box.
+            if (oldValue != null && LookupTable.TryGetValue(oldValue, out var oldBox) && oldBox == richTextBox)
             {
                 oldValue.CollectionChanged -= OnCollectionChanged;
                 LookupTable.Remove(oldValue);
@@ -88,7 +88,8 @@ namespace Dravolix.ModuleTestTool.View.AttachedProperties
             if (value == null)
                 return;
 
-            LookupTable.Add(value, richTextBox);
+            value.CollectionChanged -= OnCollectionChanged;
+            LookupTable[value] = richTextBox;
             value.CollectionChanged += OnCollectionChanged;
 
             if (richTextBox.Document == null)

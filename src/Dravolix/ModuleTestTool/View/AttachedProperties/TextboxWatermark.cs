@@ -30,8 +30,12 @@ namespace Dravolix.ModuleTestTool.View.AttachedProperties
             if (dependencyObject is not TextBox textBox)
                 return;
 
-            // Handlers are added on every change of the value and never removed, so each change
-            // adds one more subscription.
+            // Handlers are removed before they are added, so a box never holds more than one
+            // subscription each however often the value changes.
+            textBox.GotKeyboardFocus -= OnFocusChanged;
+            textBox.LostKeyboardFocus -= OnFocusChanged;
+            textBox.Loaded -= OnLoaded;
+            textBox.TextChanged -= OnTextChanged;
             textBox.GotKeyboardFocus += OnFocusChanged;
             textBox.LostKeyboardFocus += OnFocusChanged;
             textBox.Loaded += OnLoaded;
@@ -62,9 +66,10 @@ namespace Dravolix.ModuleTestTool.View.AttachedProperties
             if(uiElement == null)
                 return;
 
+            // Any watermark already shown is removed first, so a box shows one at a time.
+            RemoveWatermark(uiElement);
             var layer = AdornerLayer.GetAdornerLayer(uiElement);
             // No adorner layer exists before the box is in a visual tree; nothing is shown then.
-            // Each call with empty text adds another adorner.
             layer?.Add(new WatermarkAdorner(uiElement, GetWatermark(uiElement)));
         }
 

@@ -15,6 +15,12 @@ namespace Dravolix.ModuleTestTool.View.Behaviors
             collection.CollectionChanged += OnCollectionChanged;
         }
 
+        protected override void OnDetaching()
+        {
+            INotifyCollectionChanged collection = AssociatedObject.Items;
+            collection.CollectionChanged -= OnCollectionChanged;
+        }
+
         private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs notifyCollectionChangedEventArgs)
         {
             // Only the first item of a multi-item add is used; removals and resets carry no new

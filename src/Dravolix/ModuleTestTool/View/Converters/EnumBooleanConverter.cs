@@ -59,8 +59,13 @@ namespace Dravolix.ModuleTestTool.View.Converters
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             var enumString = parameter as string;
-            // Converting back also runs when a radio button is unchecked and would return its own
-            // enum value, so the binding typically sets this converter only up to checked states.
+            // Converting back also runs when a radio button is unchecked; that writes nothing, so
+            // only the checked button sets its enum value.
+            if (false.Equals(value))
+            {
+                return Binding.DoNothing;
+            }
+
             return enumString == null ? System.Windows.DependencyProperty.UnsetValue : Enum.Parse(targetType, enumString);
         }
     }
