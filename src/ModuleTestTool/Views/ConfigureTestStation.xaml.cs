@@ -154,7 +154,7 @@ namespace ModuleTestTool.Views
                 {
                     var productConfiguration = FindProductConfiguration(supportedProduct, supportedFpcProducts);
                     // Add throws ArgumentException when two file prefixes resolve to the same
-                    // configuration. Only InvalidOperationException is caught below.
+                    // configuration; the later one is then skipped below.
                     _sequenceDictionary.Add(productConfiguration, new List<string>(sequences));
 
                     var item = new ListBoxItem { Tag = productConfiguration, Content = productConfiguration.GetDescription() };
@@ -168,10 +168,17 @@ namespace ModuleTestTool.Views
                 {
                     _log.Debug($"Could not find a supported product named {supportedProduct}", "GenerateProductList");
                 }
+                catch (ArgumentException)
+                {
+                    _log.Debug($"The product named {supportedProduct} is listed already", "GenerateProductList");
+                }
             }
-            // If no product was added, Items[0] throws. If the last tested product is not listed,
-            // the first product is selected.
-            SelectedProduct = ProductListBox.Items[indexToSelect] as ListBoxItem;
+            // If no product was added, none is selected and Apply asks for one. If the last tested
+            // product is not listed, the first product is selected.
+            if (ProductListBox.Items.Count > 0)
+            {
+                SelectedProduct = ProductListBox.Items[indexToSelect] as ListBoxItem;
+            }
         }
 
         private static FpcProductConfiguration FindProductConfiguration(string supportedProduct, SupportedFpcProducts supportedFpcProducts)
@@ -181,10 +188,11 @@ namespace ModuleTestTool.Views
 
         private static IEnumerable<string> GetSequencesForProduct(string supportedProduct, FileInfo[] xmlFiles)
         {
-            // This is a plain prefix match, so files for a product whose name starts with another
-            // product's name are listed under both products.
+            // The product name must be followed by an underscore, so files for a product whose name
+            // starts with another product's name are listed under that product alone, and a name
+            // with no underscore is no sequence.
             return xmlFiles
-                .Where(info => info.Name.StartsWith(supportedProduct))
+                .Where(info => info.Name.StartsWith(supportedProduct + "_"))
                 .Select(CleanUpSequenceString);
         }
 
@@ -553,8 +561,8 @@ namespace ModuleTestTool.Views
         private static string CleanUpSequenceString(FileInfo info)
         {
             // The substring starts at the first underscore, which then becomes a space and is
-            // trimmed away, so "FPC1021_fast_mode.xml" gives "fast mode". A name with no
-            // underscore makes IndexOf return -1 and Substring throw.
+            // trimmed away, so "FPC1021_fast_mode.xml" gives "fast mode". GetSequencesForProduct
+            // passes only names with an underscore.
             return info.Name.Substring(info.Name.IndexOf('_')).Replace('_', ' ').Replace(".xml", "").Trim();
         }
 

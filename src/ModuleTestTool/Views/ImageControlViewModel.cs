@@ -62,9 +62,8 @@ namespace ModuleTestTool.Views
             }
             else
             {
-                // ResetAfd raises no PropertyChanged, so bound views keep showing the previous
-                // readings until the next notification.
                 ResetAfd();
+                NotifyListeners();
             }
         }
 

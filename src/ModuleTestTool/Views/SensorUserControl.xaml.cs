@@ -535,7 +535,7 @@ namespace ModuleTestTool.Views
         public void EnableGui(bool enableGui)
         {
             UpdateStartButton(enableGui);
-            if (_isUmiFromUserInput)
+            if (enableGui && _isUmiFromUserInput)
             {
                 StartListenForUniqueModuleId();
             }
