@@ -31,9 +31,7 @@ namespace ModuleTestTool.Helpers
         {
             get
             {
-                var version = Assembly.GetEntryAssembly().GetName().Version.ToString();
-
-                return version;
+                return Assembly.GetEntryAssembly().GetName().Version.ToString();
             }
         }
 
@@ -44,9 +42,7 @@ namespace ModuleTestTool.Helpers
         {
             get
             {
-                var productName = GetAssemblyAttribute<AssemblyProductAttribute>(a => a.Product);
-
-                return productName;
+                return GetAssemblyAttribute<AssemblyProductAttribute>(a => a.Product);
             }
         }
 
@@ -67,19 +63,17 @@ namespace ModuleTestTool.Helpers
         /// </summary>
         public static bool ProgramAlreadyStarted()
         {
-            return MutexCreated == false && Mutex != null; ;
+            return MutexCreated == false && Mutex != null;
         }
 
         public static string GetExeFilePath()
         {
-            var executePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            return executePath;
+            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         }
 
         public static string GetExeFileName()
         {
-            var executeFileName = Path.GetFileName(Assembly.GetExecutingAssembly().Location);
-            return executeFileName;
+            return Path.GetFileName(Assembly.GetExecutingAssembly().Location);
         }
     }
 }

@@ -32,9 +32,7 @@ namespace ModuleTestTool.Models
             // Whatever string was last saved is passed unchecked to the product lookup.
             string lastProduct = ModuleTestTool.Properties.Settings.Default.LastTestedProduct;
             
-            Data.StationSetup stationSetup = new Data.StationSetup(supportedFpcProducts.GetProductConfiguration(lastProduct));
-
-            return stationSetup;
+            return new Data.StationSetup(supportedFpcProducts.GetProductConfiguration(lastProduct));
         }
     }
 

@@ -141,8 +141,7 @@ namespace Dravolix.ModuleTestTool.Model
                 return UserDecision.Abort;
 
             // With several subscribers only the last one's decision is returned.
-            var userDecision = TestUserFeedbackEvent?.Invoke(serialnumber, userfeedback);
-            return userDecision.Value;
+            return TestUserFeedbackEvent(serialnumber, userfeedback);
         }
     }
 }

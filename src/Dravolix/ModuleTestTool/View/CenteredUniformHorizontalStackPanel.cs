@@ -403,8 +403,7 @@ namespace Dravolix.ModuleTestTool.View
             if (descendantCandidate == null || descendantCandidate == this || !IsAncestorOf(descendantCandidate))
                 return null;
 
-            var child = Children.OfType<UIElement>().FirstOrDefault(childElement => childElement.IsAncestorOf(descendantCandidate));
-            return child;
+            return Children.OfType<UIElement>().FirstOrDefault(childElement => childElement.IsAncestorOf(descendantCandidate));
         }
         #region IScrollInfo
         /// <summary>

@@ -284,32 +284,18 @@ namespace Dravolix.ModuleTestTool.ViewModel
             _log.Debug(string.Format("Setting LastUsedProduct to:{0}", ProductConfigurationUnderTest.Product), "CreateStationConfigurationInternal");
             // The product enum's description is stored, not its name, because that is what
             // GetProductConfiguration reads back at startup.
-            configuration.LastUsedProduct = EnumHelperStatic.GetEnumDescription((System.Enum)ProductConfigurationUnderTest.Product);
+            configuration.LastUsedProduct = EnumHelperStatic.GetEnumDescription(ProductConfigurationUnderTest.Product);
             configuration.LastUsedSequence = SelectedSequence;
 
             // The sequence is materialised once, because it is enumerated twice: once for
             // LastUsedDevices and once for GetDevicesToExport.
-            List<DeviceInfo> deviceInfoz = deviceInfos.ToList();
+            List<DeviceInfo> deviceInfoList = deviceInfos.ToList();
             configuration.LastUsedDevices = new LastUsedDeviceWrapper
             {
-                Items = deviceInfoz.Where(device => device.IncludeInTest).Select(device => new LastUsedDevice {Serial = device.Serial}).ToList()
+                Items = deviceInfoList.Where(device => device.IncludeInTest).Select(device => new LastUsedDevice {Serial = device.Serial}).ToList()
             };
             _testStationConfigurationHandler.Write(configuration);
 
-            string gpio0 = configuration.GpioConfiguration.Gpio0.Direction;
-            string gpio1 = configuration.GpioConfiguration.Gpio1.Direction;
-            string gpio2 = configuration.GpioConfiguration.Gpio2.Direction;
-            string gpio3 = configuration.GpioConfiguration.Gpio3.Direction;
-            string gpio4 = configuration.GpioConfiguration.Gpio4.Direction;
-            string gpio5 = configuration.GpioConfiguration.Gpio5.Direction;
-            // Only the exact, case-sensitive text "output" selects Output. Any other value,
-            // including "Output", becomes Input. A null Direction throws here.
-            var dir0 = gpio0.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input;
-            var dir1 = gpio1.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input;
-            var dir2 = gpio2.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input;
-            var dir3 = gpio3.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input;
-            var dir4 = gpio4.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input;
-            var dir5 = gpio5.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input;
             var gpioPinSettings = new HalGpioSetup_t
             {
                 Gpio0Enabled = configuration.GpioConfiguration.Gpio0.Enabled,
@@ -318,14 +304,16 @@ namespace Dravolix.ModuleTestTool.ViewModel
                 Gpio3Enabled = configuration.GpioConfiguration.Gpio3.Enabled,
                 Gpio4Enabled = configuration.GpioConfiguration.Gpio4.Enabled,
                 Gpio5Enabled = configuration.GpioConfiguration.Gpio5.Enabled,
-                Gpio0Direction = dir0,
-                Gpio1Direction = dir1,
-                Gpio2Direction = dir2,
-                Gpio3Direction = dir3,
-                Gpio4Direction = dir4,
-                Gpio5Direction = dir5
+                // Only the exact, case-sensitive text "output" selects Output. Any other value,
+                // including "Output", becomes Input. A null Direction throws here.
+                Gpio0Direction = configuration.GpioConfiguration.Gpio0.Direction.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input,
+                Gpio1Direction = configuration.GpioConfiguration.Gpio1.Direction.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input,
+                Gpio2Direction = configuration.GpioConfiguration.Gpio2.Direction.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input,
+                Gpio3Direction = configuration.GpioConfiguration.Gpio3.Direction.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input,
+                Gpio4Direction = configuration.GpioConfiguration.Gpio4.Direction.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input,
+                Gpio5Direction = configuration.GpioConfiguration.Gpio5.Direction.Equals("output") ? HalGpioDirection.Output : HalGpioDirection.Input
             };
-            var stationConfiguration = new StationConfiguration(GetDevicesToExport(deviceInfoz),
+            var stationConfiguration = new StationConfiguration(GetDevicesToExport(deviceInfoList),
                 ProductConfigurationUnderTest, configuration.Identification,
                 configuration.LogFileConfiguration, configuration.TestLevel,
                 gpioPinSettings,
@@ -365,7 +353,7 @@ namespace Dravolix.ModuleTestTool.ViewModel
             string selectedControlSequence = configuration.ControlSequences?.SelectedSequence;
             // The saved control sequence is matched by name, ignoring case. If it is not found,
             // the selection is null and Apply will ask for one.
-            SelectedControlSequence = (configuration.ControlSequences?.Items.FirstOrDefault(item => string.Equals(item.Name, selectedControlSequence, StringComparison.InvariantCultureIgnoreCase)));
+            SelectedControlSequence = configuration.ControlSequences?.Items.FirstOrDefault(item => string.Equals(item.Name, selectedControlSequence, StringComparison.InvariantCultureIgnoreCase));
 
             //  LastUsedSequence and LastUsedProduct is handled when updating products to not refresh twice
         }
@@ -498,9 +486,9 @@ namespace Dravolix.ModuleTestTool.ViewModel
         {
             ITestStationConfiguration testStationConfiguration = _testStationConfigurationHandler.Read();
 
-            foreach (object value in Enum.GetValues(typeof(LogFileSavingSetting)))
+            foreach (LogFileSavingSetting value in Enum.GetValues(typeof(LogFileSavingSetting)))
             {
-                LogFileSettings.Add((LogFileSavingSetting)value);
+                LogFileSettings.Add(value);
             }
 
             if (testStationConfiguration.LogFileConfiguration != null)
@@ -542,9 +530,8 @@ namespace Dravolix.ModuleTestTool.ViewModel
         {
             // The product name must be followed by an underscore, so "AB" does not claim the files
             // of "ABC", and a name with no underscore is no sequence.
-            IEnumerable<string> productSequences = xmlFiles.Where(info => info.Name.StartsWith(supportedProduct + "_"))
-                                                            .Select(CleanUpSequenceString);
-            return productSequences;
+            return xmlFiles.Where(info => info.Name.StartsWith(supportedProduct + "_"))
+                           .Select(CleanUpSequenceString);
         }
 
         private static string CleanUpSequenceString(FileInfo info)
@@ -578,8 +565,7 @@ namespace Dravolix.ModuleTestTool.ViewModel
         private static FileInfo[] GetXmlFiles()
         {
             var directoryInfo = new DirectoryInfo(Path.Combine(Directory.GetCurrentDirectory(), "SequencerFiles"));
-            FileInfo[] xmlFiles = directoryInfo.GetFiles("*.xml");
-            return xmlFiles;
+            return directoryInfo.GetFiles("*.xml");
         }
 
         private static bool FoundProduct(IFpcProductConfiguration configuration, string supportedProduct)

@@ -154,9 +154,7 @@ namespace Dravolix.ModuleTestTool.ViewModel
         {
             // Visible when any plate is above 0; e.g. plates 0,0,0,5 are visible, and 0,0,0,0 or
             // negatives are hidden.
-            AreAfdPlatesVisible = !((AfdPlate0Value <= 0) &&
-                                   (AfdPlate1Value <= 0) &&
-                                   (AfdPlate2Value <= 0)) || AfdPlate3Value > 0;
+            AreAfdPlatesVisible = AfdPlate0Value > 0 || AfdPlate1Value > 0 || AfdPlate2Value > 0 || AfdPlate3Value > 0;
         }
 
         private void ResetAfd()

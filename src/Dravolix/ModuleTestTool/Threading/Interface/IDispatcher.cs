@@ -10,8 +10,8 @@ namespace Dravolix.ModuleTestTool.Threading.Interface
         bool HasThreadAccess { get; }
         Task RunAsync(System.Action action);
         /// <summary>
-        /// Presumably runs the action directly when HasThreadAccess is true, and otherwise queues
-        /// it like RunAsync.
+        /// Runs the action directly when HasThreadAccess is true, and otherwise queues it like
+        /// RunAsync.
         /// </summary>
         Task CheckRunAsync(System.Action action);
     }

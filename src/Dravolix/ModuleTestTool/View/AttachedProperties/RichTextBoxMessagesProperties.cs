@@ -59,8 +59,7 @@ namespace Dravolix.ModuleTestTool.View.AttachedProperties
 
         public static MessageSettings GetMessageSettings(DependencyObject obj)
         {
-            var value = (MessageSettings)obj.GetValue(MessageSettingsProperty);
-            return value;
+            return (MessageSettings)obj.GetValue(MessageSettingsProperty);
         }
 
         public static void SetMessageSettings(DependencyObject obj, MessageSettings value)

@@ -25,9 +25,8 @@ namespace Dravolix.ModuleTestTool.View.Behaviors
 
         private static void OnKeyDown(object sender, KeyEventArgs keyEventArgs)
         {
-            // Key.Enter and Key.Return have the same value, so this single check covers both
-            // names.
-            if(keyEventArgs.Key != Key.Enter && keyEventArgs.Key != Key.Return)
+            // Key.Enter and Key.Return have the same value, so this one check covers both names.
+            if(keyEventArgs.Key != Key.Enter)
                 return;
 
             // Marked handled before moving focus so that Enter does not also reach the text box or

@@ -19,8 +19,7 @@ namespace Dravolix.ModuleTestTool.View.Converters
             // null.
             var myEnum = (Enum)value;
 
-            var description = GetEnumDescription(myEnum);
-            return description;
+            return GetEnumDescription(myEnum);
         }
 
         public object ConvertBack(object value,
