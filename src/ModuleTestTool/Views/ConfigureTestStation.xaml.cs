@@ -528,7 +528,7 @@ namespace ModuleTestTool.Views
 
         public string GetSequenceFileName()
         {
-            var fpcProductConfiguration = (SelectedProduct.Tag as IFpcProductConfiguration);
+            var fpcProductConfiguration = SelectedProduct.Tag as IFpcProductConfiguration;
             var productNameString = fpcProductConfiguration.GetProductName().ToUpperInvariant();
 
             var sequenceString = SelectedSequence.Tag as string;

@@ -416,7 +416,7 @@ namespace ModuleTestTool.Views
         private void StartTest(object sender, EventArgs args)
         {
             var sensorUserControl = (SensorUserControl)sender;
-            var connectedDevice = GetConnectedDeviceFromControlList((SensorUserControl)sender);
+            var connectedDevice = GetConnectedDeviceFromControlList(sensorUserControl);
             connectedDevice.IdUserInput = sensorUserControl.IdUserInput;
             StartTestInThread(connectedDevice, sensorUserControl);
         }

@@ -491,13 +491,9 @@ namespace ModuleTestTool.Views
                 // values never match.
                 if ((val != null) && val.Equals(typeOfMessage.ToString()))
                 {
-                    foreach (var setter in dataTrigger.Setters)
+                    foreach (Setter setter in dataTrigger.Setters)
                     {
-                        var setter1 = (Setter)setter;
-                        var dpSetter = setter1.Property;
-
-                        var valueSetter = setter1.Value;
-                        tr.ApplyPropertyValue(dpSetter, valueSetter);
+                        tr.ApplyPropertyValue(setter.Property, setter.Value);
                     }
                 }
             }
@@ -752,7 +748,7 @@ namespace ModuleTestTool.Views
         {
             if (CheckAccess())
             {
-                var bmp = _redGreenImageCreator.ConvertUnmanagedArrayToRedGreen((*capacitanceImageCaptured).buffer, (int)(*capacitanceImageCaptured).format.width, (int)(*capacitanceImageCaptured).format.height);
+                var bmp = _redGreenImageCreator.ConvertUnmanagedArrayToRedGreen(capacitanceImageCaptured->buffer, (int)capacitanceImageCaptured->format.width, (int)capacitanceImageCaptured->format.height);
                 var image = ToBitmapImage(bmp);
                 SetImage(image);
             }
@@ -853,7 +849,7 @@ namespace ModuleTestTool.Views
         private void OnUniqueModuleIdKeyPressed(object sender, KeyEventArgs keyEventArgs)
         {
             // Enter is always consumed. Focus moves on only when some ID has been entered.
-            if (keyEventArgs.Key == Key.Return || keyEventArgs.Key == Key.Return)
+            if (keyEventArgs.Key == Key.Return)
             {
                 keyEventArgs.Handled = true;
                 if (HasUniqueModuleId())
