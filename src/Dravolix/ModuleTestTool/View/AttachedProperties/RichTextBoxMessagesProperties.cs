@@ -143,7 +143,7 @@ namespace Dravolix.ModuleTestTool.View.AttachedProperties
                 // Scroll to last modification (that implies user always sees last message in RichTextBox)
                 richTextBox.ScrollToEnd();
             }
-            catch (System.InvalidOperationException e)
+            catch (System.InvalidOperationException)
             {
                 // This can produce: "Changes to this element and its descendant elements are not allowed during this event. Consider deferring your changes to a later event which they do allow changes to take place within."
                 // I was not able to fix it by checking if the property is changed on the main thread using the Dispatcher
@@ -184,7 +184,7 @@ namespace Dravolix.ModuleTestTool.View.AttachedProperties
                     new SolidColorBrush(messageSetting.Color));
                 textRange.ApplyPropertyValue(TextElement.FontWeightProperty, messageSetting.FontWeight);
             }
-            catch (System.FormatException e)
+            catch (System.FormatException)
             {
                 // Text has probably invalid letters
             }
