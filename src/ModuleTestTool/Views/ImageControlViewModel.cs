@@ -57,14 +57,13 @@ namespace ModuleTestTool.Views
                 _afdPlate1Value = values.Value.Plate1;
                 _afdPlate2Value = values.Value.Plate2;
                 _afdPlate3Value = values.Value.Plate3;
-
-                NotifyListeners();
             }
             else
             {
                 ResetAfd();
-                NotifyListeners();
             }
+
+            NotifyListeners();
         }
 
         private void ResetAfd()
